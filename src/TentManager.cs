@@ -1357,9 +1357,10 @@ namespace NomadTent
         }
 
         /// <summary>
-        /// Tries the display name with spaces removed as a prefab name, e.g. "Fine Wood" becomes
-        /// "FineWood". It then scans case-insensitively over prefab names and over shared names
-        /// without a leading $. Returns null when nothing matches.
+        /// Looks req.Prefab up in ObjectDB first. Failing that, it tries the display name with
+        /// spaces removed as a prefab name, e.g. "Fine Wood" becomes "FineWood", then scans
+        /// case-insensitively over prefab names and over shared names without a leading $.
+        /// Returns null when nothing matches.
         /// </summary>
         private static GameObject FindUpgradeItemPrefab(UpgradeRequirement req)
         {
@@ -1371,7 +1372,7 @@ namespace NomadTent
             string clean = req.DisplayName.Trim();
             string noSpace = clean.Replace(" ", "");
 
-            GameObject direct = ObjectDB.instance.GetItemPrefab(noSpace);
+            GameObject direct = ObjectDB.instance.GetItemPrefab(req.Prefab) ?? ObjectDB.instance.GetItemPrefab(noSpace);
             if (direct != null)
             {
                 return direct;
@@ -1987,7 +1988,13 @@ namespace NomadTent
                     sb.Append(item?.Quality ?? 1).Append(",");
                     sb.Append(item?.Variant ?? 0).Append(",");
                     sb.Append(item?.CrafterID ?? 0L).Append(",");
-                    sb.Append(EncodeField(item?.CrafterName ?? "")).Append(";");
+                    sb.Append(EncodeField(item?.CrafterName ?? ""));
+                    // Custom data follows as key and value field pairs.
+                    for (int k = 0; k < (item?.CustomDataKeys?.Count ?? 0) && k < (item.CustomDataValues?.Count ?? 0); k++)
+                    {
+                        sb.Append(",").Append(EncodeField(item.CustomDataKeys[k])).Append(",").Append(EncodeField(item.CustomDataValues[k]));
+                    }
+                    sb.Append(";");
                 }
                 sb.Append("|");
             }
@@ -2088,6 +2095,11 @@ namespace NomadTent
                                 CrafterID = long.TryParse(bits[6], out long crId) ? crId : 0L,
                                 CrafterName = DecodeField(bits[7])
                             };
+                            for (int k = 8; k + 1 < bits.Length; k += 2)
+                            {
+                                item.CustomDataKeys.Add(DecodeField(bits[k]));
+                                item.CustomDataValues.Add(DecodeField(bits[k + 1]));
+                            }
                             savedContainer.Items.Add(item);
                         }
                     }
