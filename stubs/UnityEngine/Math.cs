@@ -145,7 +145,6 @@ namespace UnityEngine
     {
         public static int Clamp(int value, int min, int max) => Math.Min(Math.Max(value, min), max);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
     }
 }
