@@ -146,8 +146,8 @@ namespace UnityEngine
     public enum KeyCode
     {
         None, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Tab, Escape, Return, Space, LeftShift, RightShift, LeftControl, RightControl
+        Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8,
+        Tab, LeftShift, RightShift, LeftControl, RightControl
     }
 
     /// <summary>

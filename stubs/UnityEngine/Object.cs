@@ -47,8 +47,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name;
-
         /// <summary>
         /// Copies the whole hierarchy: new components with their public and [SerializeField] fields,
         /// references into the copied hierarchy re-pointed into the copy.
