@@ -26,16 +26,12 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -43,12 +39,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
         {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 

@@ -62,7 +62,7 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Shoulder,
-            Trophy, TwoHandedWeapon, Torch, Tool, Misc
+            Trophy, TwoHandedWeapon, Torch, Tool
         }
 
         [Serializable]

@@ -24,7 +24,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft,
         Center
     }
 
