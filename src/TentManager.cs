@@ -1459,6 +1459,13 @@ namespace NomadTent
                 }
             }
 
+            // The next tier's blueprint must load before anything is taken or destroyed.
+            if (string.IsNullOrEmpty(Plugin.LoadBlueprintText(currTier + 1)))
+            {
+                player.Message(MessageHud.MessageType.Center, "Failed to upgrade Nomad Tent.");
+                return;
+            }
+
             // Consume materials
             foreach (var req in cost)
             {
@@ -2222,9 +2229,9 @@ namespace NomadTent
 
         /// <summary>
         /// Payloads are looked up in this order: the kit's own NomadTent_Data, then the in-memory
-        /// copy keyed by its NomadTent_GuidRef, then the payload most recently written by
-        /// WriteSaveDataToItem in this process. With none of these, a default TentSaveData is
-        /// returned.
+        /// copy keyed by its NomadTent_GuidRef, then, for a kit that has a NomadTent_GuidRef, the
+        /// payload most recently written by WriteSaveDataToItem in this process. With none of
+        /// these, a default TentSaveData is returned, so a fresh kit pitches a new tent.
         /// </summary>
         private static TentSaveData ReadSaveDataFromItem(ItemDrop.ItemData item)
         {
@@ -2242,7 +2249,7 @@ namespace NomadTent
                 }
             }
 
-            if (string.IsNullOrEmpty(rawPayload) && !string.IsNullOrEmpty(LastPackedSavePayload))
+            if (string.IsNullOrEmpty(rawPayload) && !string.IsNullOrEmpty(LastPackedSavePayload) && item != null && item.m_customData != null && item.m_customData.ContainsKey("NomadTent_GuidRef"))
             {
                 rawPayload = LastPackedSavePayload;
             }
@@ -2257,7 +2264,7 @@ namespace NomadTent
 
         /// <summary>
         /// Stores the payload on the kit. It also caches the payload by GUID and as the latest
-        /// payload, which ReadSaveDataFromItem falls back to when a kit lacks its own data.
+        /// payload, which ReadSaveDataFromItem falls back to when a packed kit lacks its own data.
         /// </summary>
         private static void WriteSaveDataToItem(ItemDrop.ItemData item, TentSaveData data)
         {

@@ -164,6 +164,20 @@ namespace NomadTent.Tests
             Assert.Equal((9, 6), (Count("RoundLog"), Count("GreydwarfEye")));
 
             Give("RoundLog");
+            string emptyBlueprint = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "blueprints", "NomadTent_T2.blueprint");
+            Directory.CreateDirectory(Path.GetDirectoryName(emptyBlueprint));
+            File.WriteAllText(emptyBlueprint, "");
+            try
+            {
+                Interact();
+            }
+            finally
+            {
+                File.Delete(emptyBlueprint);
+            }
+            Assert.Equal("Failed to upgrade Nomad Tent.", Message);
+            Assert.Equal((10, 6, 6), (Count("RoundLog"), Count("GreydwarfEye"), Pieces().Length));
+
             Interact();
             Engine.Step(5);
             Assert.Equal("Nomad Tent upgraded to Tier 2!", Message);
@@ -232,6 +246,11 @@ namespace NomadTent.Tests
             Assert.Equal((1, 40f, 3, 77L, "Bo|b:,;", "fire"), (back.m_stack, back.m_durability, back.m_quality, back.m_crafterID, back.m_crafterName, back.m_customData["rune"]));
             Look("itemstand");
             Assert.Contains("[Displaying: SwordBronze (0°/90°/0°)]", Player.m_localPlayer.GetHoverObject().GetComponentInParent<Hoverable>().GetHoverText());
+            As("Bob");
+            GoTo(60f, 60f);
+            Pitch();
+            Assert.Equal(2, Pieces().Select(v => v.GetZDO().GetString(TentManager.KeyTentGuid)).Distinct().Count());
+            Assert.Single(Pieces().Select(v => v.GetComponent<Container>()), c => c != null && c.GetInventory().GetAllItems().Count > 0);
 
             Start();
             string b64(string s) => System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
