@@ -743,7 +743,7 @@ namespace NomadTent
                 saveData.TentGuid = Guid.NewGuid().ToString("N");
             }
             // Tiers run from 1 to 7, and out-of-range saved tiers are clamped.
-            saveData.Tier = Mathf.Clamp(saveData.Tier, 1, 7);
+            saveData.Tier = Mathf.Clamp(saveData.Tier, 1, TentTierConfig.MaxTier);
 
             // Face the player's horizontal direction, then turn by DoorYawOffset (-70 degrees)
             // about the vertical axis.
@@ -1432,8 +1432,8 @@ namespace NomadTent
             }
 
             // A missing tier key reads as 1.
-            int currTier = Mathf.Clamp(wardZnv.GetZDO().GetInt(KeyTentTier, 1), 1, 7);
-            if (currTier >= 7)
+            int currTier = Mathf.Clamp(wardZnv.GetZDO().GetInt(KeyTentTier, 1), 1, TentTierConfig.MaxTier);
+            if (currTier >= TentTierConfig.MaxTier)
             {
                 player.Message(MessageHud.MessageType.Center, "Nomad Tent is already at Maximum Tier!");
                 return;
@@ -1557,7 +1557,7 @@ namespace NomadTent
             string tentGuid = targetZnv.GetZDO().GetString(KeyTentGuid, "");
             long ownerId = targetZnv.GetZDO().GetLong(KeyTentOwnerId, 0L);
             string ownerName = targetZnv.GetZDO().GetString(KeyTentOwnerName, "the owner");
-            int tier = Mathf.Clamp(targetZnv.GetZDO().GetInt(KeyTentTier, 1), 1, 7);
+            int tier = Mathf.Clamp(targetZnv.GetZDO().GetInt(KeyTentTier, 1), 1, TentTierConfig.MaxTier);
 
             if (ownerId == 0L || playerId != ownerId)
             {
