@@ -243,27 +243,27 @@ namespace NomadTent
         {
             Transform root = transform.root != null ? transform.root : transform;
 
-            foreach (var isObj in root.GetComponentsInChildren<ItemStand>(true))
+            foreach (var itemStand in root.GetComponentsInChildren<ItemStand>(true))
             {
-                if (isObj == null) continue;
+                if (itemStand == null) continue;
                 // Only components on this object, its descendants or its ancestors are affected.
                 // Other stands elsewhere under the same root are left alone.
-                if (isObj.transform == transform || isObj.transform.IsChildOf(transform) || transform.IsChildOf(isObj.transform))
+                if (itemStand.transform == transform || itemStand.transform.IsChildOf(transform) || transform.IsChildOf(itemStand.transform))
                 {
                     // Destroy is deferred to the end of the frame, so the component is disabled
                     // first to stop it acting until then.
-                    isObj.enabled = false;
-                    Destroy(isObj);
+                    itemStand.enabled = false;
+                    Destroy(itemStand);
                 }
             }
 
-            foreach (var asObj in root.GetComponentsInChildren<ArmorStand>(true))
+            foreach (var armorStand in root.GetComponentsInChildren<ArmorStand>(true))
             {
-                if (asObj == null) continue;
-                if (asObj.transform == transform || asObj.transform.IsChildOf(transform) || transform.IsChildOf(asObj.transform))
+                if (armorStand == null) continue;
+                if (armorStand.transform == transform || armorStand.transform.IsChildOf(transform) || transform.IsChildOf(armorStand.transform))
                 {
-                    asObj.enabled = false;
-                    Destroy(asObj);
+                    armorStand.enabled = false;
+                    Destroy(armorStand);
                 }
             }
 

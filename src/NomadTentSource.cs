@@ -134,7 +134,7 @@ namespace NomadTent
 
             // GetKeyDown fires only on the frame the key goes down, so holding the key does not
             // repeat the pack-up.
-            bool pressedQ = Input.GetKeyDown(PackUpKey.Value);
+            bool packUpKeyPressed = Input.GetKeyDown(PackUpKey.Value);
             
             // Shift + E check
             bool shiftDown = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
@@ -143,7 +143,7 @@ namespace NomadTent
             // reach the normal interaction.
             bool shiftEPressed = shiftDown && eDown;
 
-            if (pressedQ || shiftEPressed)
+            if (packUpKeyPressed || shiftEPressed)
             {
                 TentManager.TryPackUpNearestOwnedTent(Player.m_localPlayer);
             }
@@ -373,9 +373,9 @@ namespace NomadTent
         [HarmonyPrefix]
         private static bool Prefix_BedInteract(Bed __instance, Humanoid human, bool repeat, bool alt, ref bool __result)
         {
-            // Both alt and repeat interactions are treated as cycling.
-            bool cycle = alt || repeat;
-            if (TentManager.TryHandleBedOwnershipBlock(__instance, human, cycle))
+            // Both alt and repeat interactions count as claiming the bed.
+            bool isSpawnClaim = alt || repeat;
+            if (TentManager.TryHandleBedOwnershipBlock(__instance, human, isSpawnClaim))
             {
                 // With the original skipped, __result must be set explicitly to report the
                 // interaction as not performed.

@@ -828,8 +828,8 @@ namespace NomadTent
             float maxZ = float.MinValue;
             int floorCount = 0;
 
-            float minYAll = float.MaxValue;
-            float maxYAll = float.MinValue;
+            float minXAll = float.MaxValue;
+            float maxXAll = float.MinValue;
             float minZAll = float.MaxValue;
             float maxZAll = float.MinValue;
             int allCount = 0;
@@ -849,8 +849,8 @@ namespace NomadTent
                 float y = ParseFloat(parts[3]);
                 float z = ParseFloat(parts[4]);
 
-                if (x < minYAll) minYAll = x;
-                if (x > maxYAll) maxYAll = x;
+                if (x < minXAll) minXAll = x;
+                if (x > maxXAll) maxXAll = x;
                 if (z < minZAll) minZAll = z;
                 if (z > maxZAll) maxZAll = z;
                 allCount++;
@@ -872,7 +872,7 @@ namespace NomadTent
 
             if (allCount > 0)
             {
-                return new Vector3((minYAll + maxYAll) * 0.5f, 0f, (minZAll + maxZAll) * 0.5f);
+                return new Vector3((minXAll + maxXAll) * 0.5f, 0f, (minZAll + maxZAll) * 0.5f);
             }
 
             return Vector3.zero;
@@ -1385,11 +1385,11 @@ namespace NomadTent
             foreach (GameObject itemGo in ObjectDB.instance.m_items)
             {
                 if (itemGo == null) continue;
-                ItemDrop id = itemGo.GetComponent<ItemDrop>();
-                if (id == null || id.m_itemData == null || id.m_itemData.m_shared == null) continue;
+                ItemDrop drop = itemGo.GetComponent<ItemDrop>();
+                if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
 
                 string prefabNameLower = itemGo.name.ToLowerInvariant();
-                string sharedName = id.m_itemData.m_shared.m_name ?? "";
+                string sharedName = drop.m_itemData.m_shared.m_name ?? "";
                 string sharedNameClean = (sharedName.StartsWith("$")) ? sharedName.Substring(1) : sharedName;
                 string sharedNameLower = sharedNameClean.ToLowerInvariant();
 
@@ -1484,20 +1484,20 @@ namespace NomadTent
             TentSaveData saveData = CollectAndDestroyTentPieces(tentGuid, currTier, player);
             saveData.Tier = currTier + 1;
 
-            float spawnH = anchorPos.y;
+            float spawnHeight = anchorPos.y;
             if (ZoneSystem.instance != null)
             {
-                float wl = ZoneSystem.instance.m_waterLevel;
-                if (spawnH < wl + 0.35f)
+                float waterLevel = ZoneSystem.instance.m_waterLevel;
+                if (spawnHeight < waterLevel + 0.35f)
                 {
-                    spawnH = wl + 0.35f;
+                    spawnHeight = waterLevel + 0.35f;
                 }
             }
-            anchorPos.y = spawnH;
+            anchorPos.y = spawnHeight;
 
             Vector3 centerOffset = GetBlueprintHorizontalCenterOffset(saveData.Tier);
             Vector3 geometricCenter = anchorPos + (anchorRot * centerOffset);
-            geometricCenter.y = spawnH;
+            geometricCenter.y = spawnHeight;
 
             // For example, moving to tier 5 levels and clears 6 + 1.25 = 7.25 units.
             float radius = FootprintRadius + (saveData.Tier * 0.25f);
@@ -1795,10 +1795,10 @@ namespace NomadTent
                     return itemGo;
                 }
 
-                ItemDrop id = itemGo.GetComponent<ItemDrop>();
-                if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null)
+                ItemDrop drop = itemGo.GetComponent<ItemDrop>();
+                if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null)
                 {
-                    string shared = id.m_itemData.m_shared.m_name ?? "";
+                    string shared = drop.m_itemData.m_shared.m_name ?? "";
                     string sharedClean = shared.StartsWith("$") ? shared.Substring(1) : shared;
 
                     if (shared.ToLowerInvariant() == lower || sharedClean.ToLowerInvariant() == cleanLower)
@@ -2098,7 +2098,7 @@ namespace NomadTent
                                 Stack = int.TryParse(bits[2], out int st) ? st : 1,
                                 Durability = ParseFloat(bits[3]),
                                 Quality = int.TryParse(bits[4], out int q) ? q : 1,
-                                Variant = int.TryParse(bits[5], out int var) ? var : 0,
+                                Variant = int.TryParse(bits[5], out int variant) ? variant : 0,
                                 CrafterID = long.TryParse(bits[6], out long crId) ? crId : 0L,
                                 CrafterName = DecodeField(bits[7])
                             };
@@ -2179,7 +2179,7 @@ namespace NomadTent
                                 Stack = int.TryParse(bits[2], out int st) ? st : 1,
                                 Durability = ParseFloat(bits[3]),
                                 Quality = int.TryParse(bits[4], out int q) ? q : 1,
-                                Variant = int.TryParse(bits[5], out int var) ? var : 0,
+                                Variant = int.TryParse(bits[5], out int variant) ? variant : 0,
                                 CrafterID = long.TryParse(bits[6], out long crId) ? crId : 0L,
                                 CrafterName = DecodeField(bits[7])
                             }
@@ -2211,7 +2211,7 @@ namespace NomadTent
                                 Stack = int.TryParse(bits[2], out int st) ? st : 1,
                                 Durability = ParseFloat(bits[3]),
                                 Quality = int.TryParse(bits[4], out int q) ? q : 1,
-                                Variant = int.TryParse(bits[5], out int var) ? var : 0,
+                                Variant = int.TryParse(bits[5], out int variant) ? variant : 0,
                                 CrafterID = long.TryParse(bits[6], out long crId) ? crId : 0L,
                                 CrafterName = DecodeField(bits[7])
                             }
