@@ -51,20 +51,20 @@ namespace NomadTent
         {
             Instance = this;
 
-            // 1. Config Bindings
+            // Config Bindings
             PackUpKey = Config.Bind("Controls", "PackUpKey", KeyCode.Q,
                 "Hotkey to pack up your pitched Nomad Tent when standing inside its radius (Shift + E also works).");
             // Read through TentRadius.Value, so an edited config takes effect on later reads.
             TentRadius = Config.Bind("General", "TentRadius", 8.0f,
                 "Radius in meters around the central Ward where pack-up and station protection apply.");
 
-            // 2. Custom Item & Recipe using Jotunn PrefabManager and ItemManager
+            // Custom Item & Recipe using Jotunn PrefabManager and ItemManager
             PrefabManager.OnVanillaPrefabsAvailable += RegisterNomadTentKit;
             // This handler is never unsubscribed after it runs, so it binds the recipe again on
             // every items-registered event.
             ItemManager.OnItemsRegistered += BindWorkbenchRecipe;
 
-            // 3. Harmony Patches
+            // Harmony Patches
             _harmony = new Harmony(PluginGUID);
             ApplyPatchesSafely();
         }
@@ -157,10 +157,10 @@ namespace NomadTent
         {
             try
             {
-                // 1. Check if already registered
+                // Check if already registered
                 if (PrefabManager.Instance.GetPrefab("NomadTentKit") != null) return;
 
-                // 2. Define the recipe
+                // Define the recipe
                 ItemConfig itemConfig = new ItemConfig();
                 itemConfig.Name = "Nomad Tent Kit";
                 itemConfig.Description = "A compact, upgradeable nomadic shelter. Use to pitch camp; press Q or Shift+E inside to pack up with all stored gear.";
@@ -175,7 +175,7 @@ namespace NomadTent
                     new RequirementConfig("Stone", 5, 0, true)
                 };
 
-                // 3. Load Icon (Attempt dynamic load from native prefab piece_bed02 icon, fallback to ShieldWood)
+                // Load Icon (Attempt dynamic load from native prefab piece_bed02 icon, fallback to ShieldWood)
                 GameObject bedPrefab = PrefabManager.Instance.GetPrefab("piece_bed02");
                 // When the bed piece or its icon is unavailable, Icon is left unset and the kit
                 // keeps whatever icon the cloned base item gives it.
@@ -184,7 +184,7 @@ namespace NomadTent
                     itemConfig.Icon = bedPiece.m_icon;
                 }
 
-                // 4. Create and register item (Base off ShieldWood)
+                // Create and register item (Base off ShieldWood)
                 CustomItem nomadTentItem = new CustomItem("NomadTentKit", "ShieldWood", itemConfig);
                 var shared = nomadTentItem.ItemDrop.m_itemData.m_shared;
                 // Consumable with a stack size of 1, so every use acts on exactly one kit.
@@ -340,7 +340,7 @@ namespace NomadTent
             }
         }
 
-        // 1. Intercepted crafting to verify the kit may be crafted
+        // Intercepted crafting to verify the kit may be crafted
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         [HarmonyPrefix]
         private static bool Prefix_DoCrafting(InventoryGui __instance)
@@ -368,7 +368,7 @@ namespace NomadTent
             return true;
         }
 
-        // 2. Intercepted Bed.Interact to enforce bed ownership
+        // Intercepted Bed.Interact to enforce bed ownership
         [HarmonyPatch(typeof(Bed), "Interact")]
         [HarmonyPrefix]
         private static bool Prefix_BedInteract(Bed __instance, Humanoid human, bool repeat, bool alt, ref bool __result)
@@ -385,7 +385,7 @@ namespace NomadTent
             return true;
         }
 
-        // 3. Intercepted PrivateArea.Interact to enforce ward ownership
+        // Intercepted PrivateArea.Interact to enforce ward ownership
         [HarmonyPatch(typeof(PrivateArea), "Interact")]
         [HarmonyPrefix]
         private static bool Prefix_PrivateAreaInteract(PrivateArea __instance, Humanoid human, bool hold, bool alt, ref bool __result)
