@@ -579,10 +579,9 @@ namespace NomadTent
         private static bool IsSparkleObjectName(string nameLower)
         {
             if (string.IsNullOrEmpty(nameLower)) return false;
-            bool basic = nameLower.Contains("sparkle") || nameLower.Contains("glint") || nameLower.Contains("drop_effect") ||
+            return nameLower.Contains("sparkle") || nameLower.Contains("glint") || nameLower.Contains("drop_effect") ||
                    nameLower.Contains("pickup_effect") || nameLower.Contains("dropeffect") || nameLower.Contains("pickupeffect") ||
                    nameLower.Contains("shine") || nameLower.Contains("twinkle") || nameLower.Contains("item_drop");
-            return basic;
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace NomadTent
             string fileName = $"NomadTent_T{tier}.blueprint";
 
             // Disk path
-            string? pluginPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string pluginPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // A null directory turns this into a path relative to the working directory.
             string diskPath = Path.Combine(pluginPath ?? "", "blueprints", fileName);
             if (File.Exists(diskPath))

@@ -472,7 +472,7 @@ namespace NomadTent
             // The cached GUID is trusted only while a loaded object still carries it.
             if (KnownActiveTentByOwner.TryGetValue(playerId, out string cachedGuid) && !string.IsNullOrEmpty(cachedGuid))
             {
-                bool stillExists = System.Linq.Enumerable.Any(views, v => v != null && v.IsValid() && v.GetZDO().GetString(KeyTentGuid, "") == cachedGuid);
+                bool stillExists = views.Any(v => v != null && v.IsValid() && v.GetZDO().GetString(KeyTentGuid, "") == cachedGuid);
                 if (stillExists)
                 {
                     activeGuid = cachedGuid;
